@@ -1,0 +1,9 @@
+namespace CloudShadows
+{
+    internal sealed class ConfigurationManagerAttributes
+    {
+        public int? Order;
+        public string Category;
+        public bool? IsAdvanced;
+    }
+}
