@@ -145,7 +145,7 @@ namespace CloudShadows
                 return state;
             }
 
-            var texture = mode == FireflySpriteMode.PixelCube
+            var texture = mode == FireflySpriteMode.Pixel
                 ? CreatePixelSprite(spriteName)
                 : CreateSoftGlowSprite(spriteName);
             SetSpriteTexture(material, texture, FullTextureST, FullTextureST);

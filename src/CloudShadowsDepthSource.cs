@@ -1,0 +1,9 @@
+namespace CloudShadows
+{
+    internal enum CloudShadowsDepthSource
+    {
+        None,
+        Depth,
+        DepthNormals
+    }
+}

@@ -1,0 +1,9 @@
+namespace CloudShadows
+{
+    internal enum FireflySpriteMode
+    {
+        SoftGlow,
+        Pixel,
+        NativeThistle
+    }
+}
