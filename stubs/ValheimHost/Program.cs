@@ -45,9 +45,4 @@ for (string line = input.ReadLine(); line != null; line = input.ReadLine())
     {
         Console.WriteLine("  command failed: " + exception.Message);
     }
-
-    if (line.Trim() == "quit")
-    {
-        break;
-    }
 }

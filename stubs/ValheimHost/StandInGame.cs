@@ -18,11 +18,12 @@ namespace ValheimHost
     {
         public const string PluginGuid = "dev.local.valheimvisualenhanced";
         private const string PluginName = "ValheimVisualEnhanced";
-        private static readonly string[] MaterialValues =
+        private static readonly string[] CloudMaskValues =
         {
-            "_CloudEffectFade", "_CloudOffset", "_CloudScale", "_CloudCoverage", "_CloudSoftness",
-            "_ShadowStrength", "_CookieHorizonFade", "_DebugMask", "_CloudCookieAvailable", "_CausticsStrength"
+            "_CloudEffectFade", "_CloudOffset", "_CloudScale", "_CloudCoverage", "_CloudSoftness", "_ShadowStrength", "_CookieHorizonFade", "_DebugMask"
         };
+
+        private static readonly string[] PostEffectValues = { "_CausticsStrength", "_CloudEffectFade", "_CloudCookieAvailable", "_DebugMask" };
 
         private static readonly Dictionary<string, string> ModGuids = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -222,23 +223,24 @@ namespace ValheimHost
         private static EnvSetup Environment(string name, bool wet, bool snowing)
         {
             float dim = wet || snowing ? 0.6f : 1f;
+            Color Shade(float r, float g, float b) => new Color(r * dim, g * dim, b * dim);
             return new EnvSetup
             {
                 m_name = name,
                 m_isWet = wet,
                 m_isSnowing = snowing,
-                m_sunColorDay = new Color(1f, 0.95f, 0.85f) * dim,
-                m_sunColorNight = new Color(0.3f, 0.35f, 0.5f) * dim,
-                m_sunColorMorning = new Color(1f, 0.7f, 0.5f) * dim,
-                m_sunColorEvening = new Color(1f, 0.6f, 0.45f) * dim,
-                m_fogColorDay = new Color(0.6f, 0.7f, 0.8f) * dim,
-                m_fogColorNight = new Color(0.05f, 0.07f, 0.12f) * dim,
-                m_fogColorMorning = new Color(0.7f, 0.6f, 0.55f) * dim,
-                m_fogColorEvening = new Color(0.6f, 0.45f, 0.4f) * dim,
-                m_fogColorSunDay = new Color(0.9f, 0.85f, 0.7f) * dim,
-                m_fogColorSunNight = new Color(0.1f, 0.12f, 0.2f) * dim,
-                m_fogColorSunMorning = new Color(1f, 0.65f, 0.45f) * dim,
-                m_fogColorSunEvening = new Color(1f, 0.55f, 0.4f) * dim
+                m_sunColorDay = Shade(1f, 0.95f, 0.85f),
+                m_sunColorNight = Shade(0.3f, 0.35f, 0.5f),
+                m_sunColorMorning = Shade(1f, 0.7f, 0.5f),
+                m_sunColorEvening = Shade(1f, 0.6f, 0.45f),
+                m_fogColorDay = Shade(0.6f, 0.7f, 0.8f),
+                m_fogColorNight = Shade(0.05f, 0.07f, 0.12f),
+                m_fogColorMorning = Shade(0.7f, 0.6f, 0.55f),
+                m_fogColorEvening = Shade(0.6f, 0.45f, 0.4f),
+                m_fogColorSunDay = Shade(0.9f, 0.85f, 0.7f),
+                m_fogColorSunNight = Shade(0.1f, 0.12f, 0.2f),
+                m_fogColorSunMorning = Shade(1f, 0.65f, 0.45f),
+                m_fogColorSunEvening = Shade(1f, 0.55f, 0.4f)
             };
         }
 
@@ -286,8 +288,8 @@ namespace ValheimHost
             }
 
             _output.WriteLine($"  fog: color={RenderSettings.fogColor}");
-            WriteMaterial("cloud-mask material", CloudMaskMaterial);
-            WriteMaterial("post-effect material", PostMaterial);
+            WriteMaterial("cloud-mask material", CloudMaskMaterial, CloudMaskValues);
+            WriteMaterial("post-effect material", PostMaterial, PostEffectValues);
             foreach (ParticleSystem system in Resources.FindObjectsOfTypeAll<ParticleSystem>().Where(system => system.gameObject.hideFlags != HideFlags.None))
             {
                 var particles = new ParticleSystem.Particle[1];
@@ -310,7 +312,7 @@ namespace ValheimHost
             }
         }
 
-        private void WriteMaterial(string label, Material material)
+        private void WriteMaterial(string label, Material material, string[] names)
         {
             if (material == null)
             {
@@ -318,7 +320,7 @@ namespace ValheimHost
                 return;
             }
 
-            IEnumerable<string> values = MaterialValues.Where(material.HasProperty).Select(name => name == "_CloudOffset"
+            IEnumerable<string> values = names.Select(name => name == "_CloudOffset"
                 ? $"{name}={material.GetVector(name)}"
                 : $"{name}={material.GetFloat(name):0.###}");
             _output.WriteLine($"  {label}: {string.Join(" ", values)}");
