@@ -11,6 +11,10 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
+        // A process loads each plugin assembly once, as the game does; a game started again in the
+        // same process (as the tests do) reuses it.
+        private static readonly Dictionary<string, Assembly> LoadedAssemblies = new Dictionary<string, Assembly>();
+
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
         public static GameObject ManagerObject { get; private set; }
 
@@ -30,7 +34,13 @@ namespace BepInEx.Bootstrap
             ManagerObject = new GameObject("BepInEx_Manager");
             foreach (string path in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(path => path))
             {
-                foreach (Type type in Assembly.LoadFile(path).GetTypes())
+                string assemblyName = AssemblyName.GetAssemblyName(path).FullName;
+                if (!LoadedAssemblies.TryGetValue(assemblyName, out Assembly assembly))
+                {
+                    LoadedAssemblies[assemblyName] = assembly = Assembly.LoadFile(path);
+                }
+
+                foreach (Type type in assembly.GetTypes())
                 {
                     BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (metadata == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type))
