@@ -167,7 +167,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-        public IEnumerable<ConfigDefinition> Keys => _entries.Keys;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {

@@ -297,9 +297,7 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Input
@@ -337,9 +335,7 @@ namespace UnityEngine
             }
 
             Time.deltaTime = 0f;
-            Time.time = 0f;
             Time.unscaledTime = 0f;
-            Time.frameCount = 0;
             KeysThisFrame.Clear();
             KeysNextFrame.Clear();
             Camera.onPreRender = null;
@@ -357,9 +353,7 @@ namespace UnityEngine
         public static void Step(float deltaTime)
         {
             Time.deltaTime = deltaTime;
-            Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.frameCount++;
             KeysThisFrame.Clear();
             KeysThisFrame.UnionWith(KeysNextFrame);
             KeysNextFrame.Clear();

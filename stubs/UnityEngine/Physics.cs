@@ -10,7 +10,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
 
         internal virtual bool Intersect(Vector3 origin, Vector3 direction, out float distance)
         {
@@ -69,7 +68,7 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            hitInfo = Cast(origin, direction, maxDistance, queryTriggerInteraction).OrderBy(hit => hit.distance).FirstOrDefault();
+            hitInfo = Cast(origin, direction, maxDistance).OrderBy(hit => hit.distance).FirstOrDefault();
             return hitInfo.collider != null;
         }
 
@@ -77,7 +76,7 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             int count = 0;
-            foreach (RaycastHit hit in Cast(origin, direction, maxDistance, queryTriggerInteraction).Take(results.Length))
+            foreach (RaycastHit hit in Cast(origin, direction, maxDistance).Take(results.Length))
             {
                 results[count++] = hit;
             }
@@ -85,13 +84,12 @@ namespace UnityEngine
             return count;
         }
 
-        private static IEnumerable<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, QueryTriggerInteraction triggers)
+        private static IEnumerable<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance)
         {
             Vector3 unit = direction.normalized;
             foreach (Collider collider in Resources.FindObjectsOfTypeAll<Collider>())
             {
                 if (collider.enabled && collider.gameObject.activeInHierarchy &&
-                    !(collider.isTrigger && triggers == QueryTriggerInteraction.Ignore) &&
                     collider.Intersect(origin, unit, out float distance) && distance <= maxDistance)
                 {
                     yield return new RaycastHit { collider = collider, point = origin + unit * distance, distance = distance };

@@ -169,7 +169,6 @@ namespace UnityEngine
         public bool HasProperty(int nameID) => shader != null && shader.Declares(nameID);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public float GetFloat(string name) => Get<float>(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => _values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
@@ -178,7 +177,6 @@ namespace UnityEngine
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public Vector4 GetVector(string name) => Get<Vector4>(Shader.PropertyToID(name));
         public void SetMatrix(int nameID, Matrix4x4 value) => _values[nameID] = value;
-        public Matrix4x4 GetMatrix(string name) => Get<Matrix4x4>(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => _values[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name));
@@ -218,11 +216,6 @@ namespace UnityEngine
         private static Texture2D _white;
         private static Texture2D _black;
 
-        public Texture2D(int width, int height)
-            : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
             : this(width, height, textureFormat, mipChain, false)
         {
@@ -247,8 +240,6 @@ namespace UnityEngine
             RequireReadable();
             Pixels[y * width + x] = color;
         }
-
-        public Color GetPixel(int x, int y) => Pixels[y * width + x];
 
         public void SetPixels32(Color32[] colors)
         {

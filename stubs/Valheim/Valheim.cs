@@ -203,18 +203,16 @@ public class ZoneSystem : MonoBehaviour
 
 public enum LiquidType
 {
-    Water,
-    Tar,
-    All = 10
+    Water
 }
 
 public class Floating : MonoBehaviour
 {
     // The water level where the ground at the point lies under water, else -10000.
-    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All)
+    public static float GetLiquidLevel(Vector3 p, float waveFactor, LiquidType type)
     {
         ZoneSystem zoneSystem = ZoneSystem.instance;
-        if (zoneSystem == null || type == LiquidType.Tar)
+        if (zoneSystem == null)
         {
             return -10000f;
         }

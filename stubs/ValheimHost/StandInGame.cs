@@ -308,7 +308,9 @@ namespace ValheimHost
         {
             foreach (var (evt, buffer) in buffers)
             {
-                _output.WriteLine($"    {evt}: {buffer.name}");
+                IEnumerable<string> commands = buffer.Commands.Select(command =>
+                    $"{command.Kind} {command.Source}{(command.Destination == null ? "" : " -> " + command.Destination)}{(command.Pass < 0 ? "" : " pass " + command.Pass)}");
+                _output.WriteLine($"    {evt}: {buffer.name} [{string.Join("; ", commands)}]");
             }
         }
 

@@ -20,6 +20,7 @@ namespace ValheimVisualEnhanced.Tests
 
             AssertColor(Lerp(ClearDaySun, Rgb(188, 217, 255), 0.65f), game.Sun.color);
             AssertColor(Lerp(ClearDayFog, Rgb(100, 137, 174), 0.65f), RenderSettings.fogColor);
+            AssertColor(game.Sun.color * game.Sun.intensity, Shader.GetGlobalColor("_SunColor"));
         }
 
         [Theory]
