@@ -76,18 +76,12 @@ namespace UnityEngine
         public static implicit operator bool(Object exists) => exists != null;
         public override bool Equals(object other) => other is Object unityObject ? this == unityObject : other == null && this == null;
         public override int GetHashCode() => _instanceId;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
     }
 
     public class GameObject : Object
     {
         private readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
-
-        public GameObject()
-            : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {
