@@ -12,8 +12,10 @@ namespace ValheimVisualEnhanced.Tests
         [Fact]
         public void ByDayTheMaskAttachesFadesInDriftsWithTheWindAndTakesLiveSettings()
         {
-            var game = Games.Start().Run("world", "wind 0 1 0.6", "frames 120");
+            var game = Games.Start().Run("world", "wind 0 1 0.6", "frames 5");
+            Assert.InRange(game.CloudMaskMaterial.GetFloat("_CloudEffectFade"), 0.01f, 0.99f);
 
+            game.Run("frames 115");
             Assert.Single(game.Camera.GetCommandBuffers(CameraEvent.AfterGBuffer));
             Assert.Single(game.Sun.GetCommandBuffers(LightEvent.AfterScreenspaceMask));
             Material mask = game.CloudMaskMaterial;

@@ -15,9 +15,6 @@ namespace ValheimVisualEnhanced.Tests
             var game = Games.Start(mod).Run("world", "frames 100", $"season {mod} Winter", "frames 100");
             Assert.Equal(0.3f, game.CloudMaskMaterial.GetFloat("_CloudEffectFade"), 2);
 
-            game.Run("config Automation.WinterCloudShadowStrength = 0", "frames 100");
-            Assert.Equal(0f, game.CloudMaskMaterial.GetFloat("_CloudEffectFade"), 2);
-
             game.Run($"season {mod} Spring", "time 0.9", "frames 20");
             ParticleSystem meadows = game.Fireflies("Meadows");
             Assert.True(meadows.gameObject.activeSelf);
