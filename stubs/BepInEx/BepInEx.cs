@@ -30,10 +30,7 @@ namespace BepInEx
     {
         public BepInProcess(string ProcessName)
         {
-            this.ProcessName = ProcessName;
         }
-
-        public string ProcessName { get; }
     }
 
     public class PluginInfo

@@ -33,12 +33,10 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
@@ -182,9 +180,9 @@ namespace BepInEx.Configuration
 
             var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
             _entries[configDefinition] = entry;
-            if (_orphanedEntries.TryGetValue(configDefinition, out string homelessValue))
+            if (_orphanedEntries.TryGetValue(configDefinition, out string valueFromFile))
             {
-                entry.SetSerializedValue(homelessValue);
+                entry.SetSerializedValue(valueFromFile);
                 _orphanedEntries.Remove(configDefinition);
             }
 
@@ -196,16 +194,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public bool Remove(ConfigDefinition key)
-        {
-            bool removed = _entries.Remove(key);
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
-
-            return removed;
-        }
+        public bool Remove(ConfigDefinition key) => _entries.Remove(key);
 
         public void Reload()
         {
@@ -336,7 +325,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    /// <summary>A main key and the modifiers held with it, written "LeftControl + F10"; "" when empty.</summary>
+    /// <summary>A main key and the modifiers held with it, written "F10 + LeftControl"; "" when empty.</summary>
     public struct KeyboardShortcut
     {
         private readonly KeyCode[] _modifiers;
@@ -356,10 +345,10 @@ namespace BepInEx.Configuration
             KeyCode[] keys = value.Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(key => (KeyCode)Enum.Parse(typeof(KeyCode), key.Trim(), true))
                 .ToArray();
-            return keys.Length == 0 ? Empty : new KeyboardShortcut(keys[keys.Length - 1], keys.Take(keys.Length - 1).ToArray());
+            return keys.Length == 0 ? Empty : new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
         }
 
-        public string Serialize() => MainKey == KeyCode.None ? string.Empty : string.Join(" + ", Modifiers.Append(MainKey));
+        public string Serialize() => MainKey == KeyCode.None ? string.Empty : string.Join(" + ", Modifiers.Prepend(MainKey));
 
         /// <summary>True in the frame the main key went down while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);

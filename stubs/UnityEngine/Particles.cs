@@ -7,8 +7,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemRenderMode { Billboard }
 
     public struct GradientColorKey
     {

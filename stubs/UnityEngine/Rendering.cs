@@ -9,20 +9,20 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     [Flags]
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4 }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
-    public enum ShadowQuality { Disable, HardOnly, All }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2 }
+    public enum RenderingPath { UsePlayerSettings = -1, Forward = 1, DeferredShading = 3 }
+    public enum CameraClearFlags { Skybox = 1 }
+    public enum CameraType { Game = 1 }
+    public enum LightType { Directional, Point }
+    public enum LightShadows { None, Soft }
+    public enum ShadowQuality { Disable, All }
+    public enum ColorSpace { Linear = 1 }
+    public enum FogMode { ExponentialSquared = 3 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BC4 = 26, R8 = 63 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, R8 = 16 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7, DefaultHDR = 9, R8 = 16 }
+    public enum RenderTextureReadWrite { Default, Linear }
 
     /// <summary>Holds command buffers per event, as cameras and lights do.</summary>
     public sealed class CommandBufferSlots<TEvent>
@@ -40,7 +40,7 @@ namespace UnityEngine
     {
         public delegate void CameraCallback(Camera cam);
 
-        public enum MonoOrStereoscopicEye { Left, Right, Mono }
+        public enum MonoOrStereoscopicEye { Mono }
 
         public static CameraCallback onPreRender;
 
@@ -467,24 +467,19 @@ namespace UnityEngine.Rendering
 {
     public enum CameraEvent
     {
-        BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture,
-        BeforeGBuffer, AfterGBuffer, BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass,
-        BeforeForwardOpaque, AfterForwardOpaque, BeforeImageEffectsOpaque, AfterImageEffectsOpaque,
-        BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha, BeforeImageEffects,
-        AfterImageEffects, AfterEverything, BeforeReflections, AfterReflections, BeforeHaloAndLensFlares,
-        AfterHaloAndLensFlares
+        AfterGBuffer, BeforeForwardAlpha
     }
 
     public enum LightEvent
     {
-        BeforeShadowMap, AfterShadowMap, BeforeScreenspaceMask, AfterScreenspaceMask, BeforeShadowMapPass, AfterShadowMapPass
+        AfterScreenspaceMask
     }
 
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum DefaultReflectionMode { Skybox, Custom }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Vulkan = 21 }
-    public enum BuiltinRenderTextureType { None = 0, CurrentActive = 1, CameraTarget = 2 }
+    public enum ShadowCastingMode { Off, On }
+    public enum AmbientMode { Trilight = 1 }
+    public enum DefaultReflectionMode { Skybox }
+    public enum GraphicsDeviceType { Null = 4 }
+    public enum BuiltinRenderTextureType { CurrentActive = 1, CameraTarget = 2 }
 
     public struct RenderTargetIdentifier
     {

@@ -10,11 +10,7 @@ public class Character : MonoBehaviour
 {
 }
 
-public class Humanoid : Character
-{
-}
-
-public class Player : Humanoid
+public class Player : Character
 {
     public static Player m_localPlayer;
     public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
@@ -227,8 +223,7 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2
+        TopLeft = 1
     }
 
     public static MessageHud instance;

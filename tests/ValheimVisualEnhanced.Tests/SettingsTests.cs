@@ -11,7 +11,7 @@ namespace ValheimVisualEnhanced.Tests
 ConfigSchemaVersion = {0}
 
 [Hotkeys]
-ToggleFantasyEnvironment = LeftControl + F8
+ToggleFantasyEnvironment = F8 + LeftControl
 
 [Fantasy Environment]
 Enabled = true
@@ -32,7 +32,7 @@ NightFogBlue = 12
             string config = File.ReadAllText(game.ConfigPath);
             Assert.DoesNotContain("[Fantasy Environment]", config);
             Assert.DoesNotContain("ToggleFantasyEnvironment", config);
-            Assert.Contains("ToggleEnhancedEnvironment = LeftControl + F8", config);
+            Assert.Contains("ToggleEnhancedEnvironment = F8 + LeftControl", config);
             Assert.Contains("ConfigSchemaVersion = 4", config);
             string enhanced = config.Substring(config.IndexOf("[Enhanced Environment]"));
             foreach (string setting in new[] { "Enabled = " + enabled, "Strength = 0.4", "Preset = AuroraVeil", "OverrideSunAngle = true", "SunAngle = 40", "NightFogBlue = 12" })
@@ -65,7 +65,7 @@ NightFogBlue = 12
             var game = Games.Start();
             Assert.Contains($"\n{setting} = \n", File.ReadAllText(game.ConfigPath));
 
-            game.Run("world", "frames 2", $"config Hotkeys.{setting} = LeftControl + F6", "key LeftControl F6", "frames 2");
+            game.Run("world", "frames 2", $"config Hotkeys.{setting} = F6 + LeftControl", "key LeftControl F6", "frames 2");
             Assert.Equal(new[] { message }, game.HudMessages);
         }
     }
