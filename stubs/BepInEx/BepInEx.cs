@@ -55,9 +55,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info)
-                ? info
-                : new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            Info = Chainloader.PluginInfos[metadata.GUID];
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }

@@ -8,14 +8,11 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
         Message = 8,
         Info = 16,
-        Debug = 32,
-        All = 63
+        Debug = 32
     }
 
     public static class Logger

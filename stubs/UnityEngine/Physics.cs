@@ -7,15 +7,11 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { Ignore }
 
-    public class Collider : Component
+    public abstract class Collider : Component
     {
         public bool enabled { get; set; } = true;
 
-        internal virtual bool Intersect(Vector3 origin, Vector3 direction, out float distance)
-        {
-            distance = 0f;
-            return false;
-        }
+        internal abstract bool Intersect(Vector3 origin, Vector3 direction, out float distance);
     }
 
     /// <summary>A box centred at transform.position + center, axis-aligned (rotation is ignored).</summary>
