@@ -801,6 +801,7 @@ internal sealed class CloudShadowsConfig : IDisposable
 
         return name
             .Replace("Morning", "morning ")
+            .Replace("Day", "day ")
             .Replace("Evening", "evening ")
             .Replace("Night", "night ")
             .Replace("Sun", "sun")

@@ -441,10 +441,6 @@ namespace CloudShadows
             if (!runtime.VisibilityTarget)
                 return "inactive while controller conditions are changing";
 
-            if (runtime.WinterStrengthScale < 1f)
-                return "winter dims the shadows to " + runtime.WinterStrengthScale.ToString("R") +
-                    " of full strength";
-
             if (runtime.EffectFade <= 0.001f)
                 return "visibility target is active; effect is fading in";
 
@@ -463,6 +459,10 @@ namespace CloudShadows
             if (!cookie.ScreenSpaceBufferAttached)
                 return "screen-space shadow buffer is not attached; check that the game has directional "
                     + "screen-space shadows enabled";
+
+            if (runtime.WinterStrengthScale < 1f)
+                return "winter dims the shadows to " + runtime.WinterStrengthScale.ToString("R") +
+                    " of full strength";
 
             if (cookie.HorizonFade < 0.999f)
                 return "the sun is inside the horizon fade ramp, at " +
