@@ -10,7 +10,7 @@ internal sealed class CloudShadowsPostEffect : IDisposable
     private const float WindUpdateIntervalSeconds = 0.1f;
     private const float WindSmoothingTimeSeconds = 3.0f;
     private const float CausticsWindDirectionSmoothingTimeSeconds = 1.5f;
-    private static readonly Vector2 FallbackWindDirection = new Vector2(1.0f, 0.3f).normalized;
+    private static readonly Vector2 FallbackWindDirection = new Vector2(FallbackWindDirectionX, FallbackWindDirectionZ).normalized;
     private const float EffectFadeTimeSeconds = 1.5f;
     private const float EffectFadeDetachThreshold = 0.001f;
     private const float CausticsWetWeatherStrengthMultiplier = 0.5f;
@@ -736,7 +736,7 @@ internal sealed class CloudShadowsPostEffect : IDisposable
                 CausticsWindDriftMaximumUvPerSecond,
                 flowingMotion);
             var flowingDelta = _smoothedCausticsWindDirection * flowingDrift * animationDelta;
-            var secondFlowingDelta = CausticsLayerB.TransformVector(flowingDelta * 0.82f);
+            var secondFlowingDelta = CausticsLayerB.TransformVector(flowingDelta * CausticsLayerB.WindDriftMultiplier);
             _flowingCausticsWindOffsetA = RepeatUv(_flowingCausticsWindOffsetA + flowingDelta);
             _flowingCausticsWindOffsetB = RepeatUv(_flowingCausticsWindOffsetB + secondFlowingDelta);
         }

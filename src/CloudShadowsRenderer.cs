@@ -1255,7 +1255,7 @@ namespace CloudShadows
                 Mathf.Clamp01(_settings.CausticsDistortion));
             _material.SetFloat(
                 DebugMaskId,
-                _settings.DebugMaskView ? 1f : 0f);
+                _settings.DebugMaskView ? DebugMaskEnabled : DebugMaskDisabled);
             _lastAppliedCausticsRevision = _settings.CausticsRevision;
         }
 

@@ -52,7 +52,7 @@ namespace CloudShadows
         private float _nextStateCheckTime;
         private float _nextParticleRefreshTime;
         private bool _wetWeather;
-        private float _appliedSpriteScale = 1f;
+        private float _appliedSpriteScale = MinimumSpriteScale;
         private int _lastAppliedFirefliesRevision = -1;
         private uint _randomState = InitialRandomState;
         private string _stateReason = "waiting for a world";
@@ -182,7 +182,7 @@ namespace CloudShadows
                 _sprite = null;
                 _nativeSprite = null;
                 _appliedSpriteMode = FireflySpriteMode.Pixel;
-                _appliedSpriteScale = 1f;
+                _appliedSpriteScale = MinimumSpriteScale;
             }
         }
 
