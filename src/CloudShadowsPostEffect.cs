@@ -850,7 +850,7 @@ internal sealed class CloudShadowsPostEffect : IDisposable
         {
             _isNight = GetIsNight();
             _isWetWeather = GetIsWetWeather();
-            var automaticWinterVisibilityDisable = _settings.AutoDisableAtNight && _isNight;
+            var nightVisibilityDisable = _settings.AutoDisableAtNight && _isNight;
             var rainVisibilityDisable = _settings.AutoDisableInRain && _isWetWeather;
             var snowVisibilityDisable = _settings.AutoDisableInSnow && _isSnowing;
             _winterStrengthScale = _isWinterSeason
@@ -860,7 +860,7 @@ internal sealed class CloudShadowsPostEffect : IDisposable
                 && _isCloudShadowExcludedBiome;
             var roofVisibilityDisable = _settings.AutoDisableUnderRoof && _isUnderRoof;
             _visibilityTarget = _settings.Enabled
-                && !automaticWinterVisibilityDisable
+                && !nightVisibilityDisable
                 && !rainVisibilityDisable
                 && !snowVisibilityDisable
                 && !biomeVisibilityDisable
@@ -1175,9 +1175,9 @@ internal sealed class CloudShadowsPostEffect : IDisposable
         }
 
         var angle = Mathf.Acos(cosine);
-        var sineAngle = 1.0f / Mathf.Sin(angle);
-        var result = current * Mathf.Sin((1.0f - clampedSmoothing) * angle) * sineAngle
-            + target * Mathf.Sin(clampedSmoothing * angle) * sineAngle;
+        var inverseSineAngle = 1.0f / Mathf.Sin(angle);
+        var result = current * Mathf.Sin((1.0f - clampedSmoothing) * angle) * inverseSineAngle
+            + target * Mathf.Sin(clampedSmoothing * angle) * inverseSineAngle;
         return result.normalized;
     }
 

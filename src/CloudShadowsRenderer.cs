@@ -1289,10 +1289,10 @@ namespace CloudShadows
             if (envMan != null)
             {
                 sunFogColor = GetRenderingColor(envMan.GetSunFogColor());
-                Vector3 v = envMan.GetSunDirection();
-                if (IsFinite(v.x) && IsFinite(v.y) && IsFinite(v.z) && v.sqrMagnitude > 0.000001f)
+                Vector3 direction = envMan.GetSunDirection();
+                if (IsFinite(direction.x) && IsFinite(direction.y) && IsFinite(direction.z) && direction.sqrMagnitude > 0.000001f)
                 {
-                    sunDirection = v.normalized;
+                    sunDirection = direction.normalized;
                 }
             }
 

@@ -271,8 +271,8 @@ namespace CloudShadows
 
             Player player = Player.m_localPlayer;
             EnvMan environment = EnvMan.instance;
-            Camera weatherCamera = Camera.main;
-            if (player == null || environment == null || weatherCamera == null)
+            Camera mainCamera = Camera.main;
+            if (player == null || environment == null || mainCamera == null)
             {
                 stateReason = "waiting for the local player, environment, or main camera";
                 return false;
@@ -330,7 +330,7 @@ namespace CloudShadows
                 return true;
             }
 
-            GameObject clone = null;
+            GameObject createdRoot = null;
             Material material = null;
             FireflyShared.NativeSpriteReference nativeSprite = null;
             FireflyShared.FireflySpriteState sprite = null;
@@ -354,16 +354,16 @@ namespace CloudShadows
                 }
                 if (material.HasProperty("_Color")) material.SetColor("_Color", Color.white);
 
-                clone = new GameObject("Valheim Visual Enhanced Plains Fireflies");
-                clone.hideFlags = HideFlags.HideAndDontSave;
-                clone.SetActive(false);
+                createdRoot = new GameObject("Valheim Visual Enhanced Plains Fireflies");
+                createdRoot.hideFlags = HideFlags.HideAndDontSave;
+                createdRoot.SetActive(false);
 
-                ParticleSystem particleSystem = clone.AddComponent<ParticleSystem>();
-                ParticleSystemRenderer renderer = clone.GetComponent<ParticleSystemRenderer>();
+                ParticleSystem particleSystem = createdRoot.AddComponent<ParticleSystem>();
+                ParticleSystemRenderer renderer = createdRoot.GetComponent<ParticleSystemRenderer>();
                 float spriteScale = ResolveSpriteScale();
                 ConfigureParticleSystem(particleSystem, renderer, material, spriteScale);
 
-                _root = clone;
+                _root = createdRoot;
                 _particleSystem = particleSystem;
                 _particleRenderer = renderer;
                 _material = material;
@@ -373,14 +373,14 @@ namespace CloudShadows
                 _appliedSpriteScale = spriteScale;
                 FireflyShared.ApplyMaterialVisibility(_material, 1f);
                 _resourceFailureWasLogged = false;
-                clone = null;
+                createdRoot = null;
                 material = null;
                 sprite = null;
                 return true;
             }
             catch (Exception error)
             {
-                DestroyUnityObject(clone);
+                DestroyUnityObject(createdRoot);
                 DestroyUnityObject(material);
                 DestroyUnityObject(sprite != null ? sprite.OwnedTexture : null);
                 if (!_resourceFailureWasLogged)
